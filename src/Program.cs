@@ -118,12 +118,13 @@ namespace MultiLaunch
                         // must only be called from inside this switch.
                         void AddProgramCommand()
                         {
-                            // Only a name and a path are taken, and arguments are stored as empty.
-                            // Extra words make the count differ from 3 and the whole command is
-                            // rejected. Quote a path that contains spaces.
-                            if (commands.Length != 3)
+                            // A name and a path are needed, and the words after the path, joined
+                            // by single spaces, are the arguments. Quote a path that contains
+                            // spaces.
+                            if (commands.Length < 3)
                                 Console.WriteLine("Invalid Program command");
-                            else if (!launcherWorker.AddProgram(commands[1], commands[2], ""))
+                            else if (!launcherWorker.AddProgram(commands[1], commands[2],
+                                string.Join(" ", commands, 3, commands.Length - 3)))
                                 Console.WriteLine($"A program named {commands[1]} has already been defined");
                         }
 
