@@ -10,9 +10,7 @@ using Xunit;
 
 namespace MultiLaunch.Tests
 {
-    /// <summary>
-    /// The built program, started with HOME at the given folder, typed at through its standard input.
-    /// </summary>
+    // The built program, started with HOME at the given folder and typed at on its standard input
     sealed class LauncherProcess : IDisposable
     {
         private readonly Process process;
@@ -41,9 +39,7 @@ namespace MultiLaunch.Tests
             get { lock (output) return output.ToString(); }
         }
 
-        /// <summary>
-        /// Types a command and returns what it printed before the next prompt.
-        /// </summary>
+        // Types a command and returns what it printed before the next prompt
         public string Run(string command)
         {
             int start = Output.Length;
@@ -52,9 +48,7 @@ namespace MultiLaunch.Tests
             return Output.Substring(start, end - start);
         }
 
-        /// <summary>
-        /// Waits until the text is printed at or after start, and returns where it stands.
-        /// </summary>
+        // Waits until the text is printed at or after start, and returns where it stands
         public int WaitFor(string text, int start)
         {
             for (int tries = 0; tries < 200; tries++)
@@ -67,25 +61,6 @@ namespace MultiLaunch.Tests
             throw new TimeoutException($"'{text}' was not printed. Output:\n{Output}");
         }
 
-        /// <summary>
-        /// Writes a script into the folder that creates the file ran-{its first argument} there.
-        /// </summary>
-        public static string WriteScript(string folder)
-        {
-            string script = Path.Combine(folder, "script.sh");
-            File.WriteAllText(script, $"#!/bin/sh\ntouch \"{folder}/ran-$1\"\n");
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            return script;
-        }
-
-        public static bool Ran(string folder, string argument, int waitMilliseconds)
-        {
-            string file = Path.Combine(folder, $"ran-{argument}");
-            for (int waited = 0; waited < waitMilliseconds && !File.Exists(file); waited += 50)
-                Thread.Sleep(50);
-            return File.Exists(file);
-        }
-
         public void Exit()
         {
             process.StandardInput.WriteLine("exit");
@@ -94,8 +69,12 @@ namespace MultiLaunch.Tests
 
         public void Dispose()
         {
+            // Waiting for the kill frees the port before the next test
             if (!process.HasExited)
+            {
                 process.Kill(true);
+                process.WaitForExit();
+            }
             process.Dispose();
         }
     }
