@@ -1,6 +1,7 @@
 using MultiLaunch;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -53,7 +54,8 @@ namespace MultiLaunch
             while (true)
             {
                 Console.Write("Launcher> ");
-                string command = Console.ReadLine();
+                // The end of input, as when the terminal closes, leaves as exit does
+                string command = Console.ReadLine() ?? "exit";
 
                 // If there's no command, don't process it
                 if (string.IsNullOrWhiteSpace(command))
@@ -149,13 +151,20 @@ namespace MultiLaunch
                                     Console.WriteLine("Program not defined");
                                 else
                                 {
-                                    Process process = new Process();
+                                    using Process process = new Process();
                                     process.StartInfo = new ProcessStartInfo(fileName, arguments)
                                         { UseShellExecute = true };
                                     // This runs in the console process, not through the service,
                                     // so it only shows that the path starts on this machine. The
                                     // process is not waited for.
-                                    process.Start();
+                                    try
+                                    {
+                                        process.Start();
+                                    }
+                                    catch (Win32Exception exception)
+                                    {
+                                        Console.WriteLine($"Program did not launch: {exception.Message}");
+                                    }
                                 }
                             }
                         }

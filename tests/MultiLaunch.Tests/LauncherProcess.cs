@@ -64,6 +64,13 @@ namespace MultiLaunch.Tests
         public void Exit()
         {
             process.StandardInput.WriteLine("exit");
+            EndInput();
+        }
+
+        // Closes standard input, as a closed terminal does, and waits for the launcher to end
+        public void EndInput()
+        {
+            process.StandardInput.Close();
             Assert.True(process.WaitForExit(10000), "The launcher did not exit");
         }
 

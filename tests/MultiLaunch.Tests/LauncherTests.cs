@@ -61,6 +61,8 @@ namespace MultiLaunch.Tests
             using LauncherProcess launcher = new LauncherProcess(home);
             Assert.StartsWith("MultiLaunch Launcher Version 1.0.0.0", launcher.Output);
             launcher.Exit();
+            using LauncherProcess ended = new LauncherProcess(home);
+            ended.EndInput();
         }
 
         [Fact]
@@ -131,6 +133,8 @@ namespace MultiLaunch.Tests
             Assert.Equal("", launcher.Run("launch two"));
             Assert.True(Ran("two", 10000));
             Assert.Equal("Program not defined\n", launcher.Run("launch nope"));
+            launcher.Run("program gone /nonexistent/program");
+            Assert.StartsWith("Program did not launch: ", launcher.Run("launch gone"));
         }
 
         [Fact]
