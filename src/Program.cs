@@ -1,4 +1,3 @@
-using MultiLaunch;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
