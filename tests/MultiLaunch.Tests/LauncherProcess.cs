@@ -64,13 +64,18 @@ namespace MultiLaunch.Tests
         public void Exit()
         {
             process.StandardInput.WriteLine("exit");
-            EndInput();
+            WaitForEnd();
         }
 
         // Closes standard input, as a closed terminal does, and waits for the launcher to end
         public void EndInput()
         {
             process.StandardInput.Close();
+            WaitForEnd();
+        }
+
+        private void WaitForEnd()
+        {
             Assert.True(process.WaitForExit(10000), "The launcher did not exit");
         }
 
